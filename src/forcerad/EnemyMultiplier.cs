@@ -52,7 +52,7 @@ namespace forcerad {
 								//if you use the original instance to get the clones, you need the first clone in the list. if you use the clone itself, you have to get its first entry to find the original.
 								clones[__instance.GetInstanceID()].Add(eid);
 								//direction: child -> parent instead of parent -> child
-								clones.Add(eid.GetInstanceID(), __instance);
+								clones.Add(eid.GetInstanceID(), new List<EnemyIdentifier> { __instance });
 							}
 						}
 						// Tags the original with its own ID, for example "Enemyduplicated123". A
@@ -88,7 +88,7 @@ namespace forcerad {
 							// list.
 							EnemyIdentifier original = clones[oldid][0];
 							clones[original.GetInstanceID()].Add(__instance);
-							clones.Add(__instance.GetInstanceID(), original);
+							clones.Add(__instance.GetInstanceID(), new List<EnemyIdentifier> { original });
 							Console.WriteLine(string.Format("copied clone {0} to parent {1}, oldid {2}", __instance.gameObject.name, original.gameObject.name, oldid));
 						}
 					}
@@ -181,7 +181,7 @@ namespace forcerad {
 		[HarmonyPatch("OnEnable")]
 		class FixDeathmarkers {
 			//use prefix to override their function (fix bug), but replicate behaviour from ActivateNextWave.Fix with slight differences
-			static bool Prefix(ref ActivateNextWave __instance) {
+			static bool Prefix(ref DeathMarker __instance) {
 				// Returning false skips the game's own OnEnable. The first time, this adds the
 				// multiplier's worth of kills to the nearest ActivateNextWave above.
 				if (ConfigManager.EnemyMultiplier.value <= 1) return true;
