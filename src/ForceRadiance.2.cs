@@ -227,13 +227,19 @@ public class ForceRadiance
                         healthTier = forcerad.ConfigManager.AdditiveRadiance.value ? healthTier + startingRadiance[__instance].health : Mathf.Max(healthTier, startingRadiance[__instance].health);
                         damageTier = forcerad.ConfigManager.AdditiveRadiance.value ? damageTier + startingRadiance[__instance].damage : Mathf.Max(damageTier, startingRadiance[__instance].damage);
                     }
-                    // Bonuses taken from dead idols count only in additive idol mode. Each can be
-                    // capped by its MaxBonus setting.
+                    // Bonuses taken from dead idols are added in additive idol mode, each capped
+                    // by its MaxBonus setting, and otherwise taken as the larger value.
                     if (extraIdolRadiance.ContainsKey(__instance) && forcerad.ConfigManager.AdditiveIdols.value)
                     {
                         speedTier += forcerad.ConfigManager.CapBonuses.value ? Mathf.Min(forcerad.ConfigManager.MaxSpeedBonus.value, extraIdolRadiance[__instance].speed) : extraIdolRadiance[__instance].speed;
                         healthTier += forcerad.ConfigManager.CapBonuses.value ? Mathf.Min(forcerad.ConfigManager.MaxHealthBonus.value, extraIdolRadiance[__instance].health) : extraIdolRadiance[__instance].health;
                         damageTier += forcerad.ConfigManager.CapBonuses.value ? Mathf.Min(forcerad.ConfigManager.MaxDamageBonus.value, extraIdolRadiance[__instance].damage) : extraIdolRadiance[__instance].damage;
+                    }
+                    else if (extraIdolRadiance.ContainsKey(__instance))
+                    {
+                        speedTier = Mathf.Max(speedTier, extraIdolRadiance[__instance].speed);
+                        healthTier = Mathf.Max(healthTier, extraIdolRadiance[__instance].health);
+                        damageTier = Mathf.Max(damageTier, extraIdolRadiance[__instance].damage);
                     }
                     
                     // Up to tier 1 the modifier rises linearly from 1 to the buff modifier. Past
@@ -680,7 +686,7 @@ public class ForceRadiance
                                 extraRadiance[componentInChildren].speed = speedRad;
                             if (healthRad > 0)
                                 extraRadiance[componentInChildren].health = healthRad;
-                            if (extraRadiance[___eid].damage > 0)
+                            if (damageRad > 0)
                                 extraRadiance[componentInChildren].damage = damageRad;
 
                             float totalRadiance = forcerad.ConfigManager.TierBehavior.value switch
@@ -746,22 +752,22 @@ public class ForceRadiance
                 healthBase = healthBonus + 1f;
             else healthBase = 1000f * (healthBonus + 1) / health;
             
-            // Without additive idols, the bonuses are raised onto the protected enemy's starting
-            // tiers, keeping the larger value, rather than added to them.
+            // Without additive idols, the bonuses are raised onto the protected enemy's idol
+            // bonus, keeping the larger value, rather than added to it.
             if (!forcerad.ConfigManager.AdditiveIdols.value && ___target != null && (speedBonus > 0 || damageBonus > 0 || healthBonus > 0))
             {
-                if (!startingRadiance.ContainsKey(___eid))
+                if (!startingRadiance.ContainsKey(___target))
                 {
                     Radiance newRadiance = new Radiance(0.0f, 0.0f, 0.0f);
-                    startingRadiance.Add(___eid, newRadiance);
+                    startingRadiance.Add(___target, newRadiance);
                 }
 
                 if (speedBonus > 0)
-                    startingRadiance[___target].speed = Mathf.Max(speedBonus, startingRadiance[___target].speed);
+                    extraIdolRadiance[___target].speed = Mathf.Max(speedBonus, extraIdolRadiance[___target].speed);
                 if (healthBonus > 0)
-                    startingRadiance[___target].health = Mathf.Max(healthBonus, startingRadiance[___target].health);
+                    extraIdolRadiance[___target].health = Mathf.Max(healthBonus, extraIdolRadiance[___target].health);
                 if (damageBonus > 0)
-                    startingRadiance[___target].damage = Mathf.Max(damageBonus, startingRadiance[___target].damage);
+                    extraIdolRadiance[___target].damage = Mathf.Max(damageBonus, extraIdolRadiance[___target].damage);
                 
                 ___target.UpdateBuffs(false, true);
             }
@@ -779,7 +785,7 @@ public class ForceRadiance
                     if (extraRadiance[___eid].speed < 0)
                     {
                         if (startingRadiance.ContainsKey(___eid))
-                            startingRadiance[___eid].speed -= extraRadiance[___eid].speed;
+                            startingRadiance[___eid].speed += extraRadiance[___eid].speed;
                         extraRadiance[___eid].speed = 0;
                     }
                     if(___target != null)
@@ -793,7 +799,7 @@ public class ForceRadiance
                     if (extraRadiance[___eid].damage < 0)
                     {
                         if (startingRadiance.ContainsKey(___eid))
-                            startingRadiance[___eid].damage -= extraRadiance[___eid].damage;
+                            startingRadiance[___eid].damage += extraRadiance[___eid].damage;
                         extraRadiance[___eid].damage = 0;
                     }
                     if(___target != null)
@@ -831,7 +837,7 @@ public class ForceRadiance
                 if (extraRadiance[___eid].health < 0)
                 {
                     if (startingRadiance.ContainsKey(___eid))
-                        startingRadiance[___eid].health -= extraRadiance[___eid].health;
+                        startingRadiance[___eid].health += extraRadiance[___eid].health;
                     extraRadiance[___eid].health = 0;
                 }
                 if (___target != null && forcerad.ConfigManager.AdditiveIdols.value)

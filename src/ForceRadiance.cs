@@ -1134,7 +1134,7 @@ public class ForceRadiance
                             // these values as its extra tier.
                             if (speedRad > 0) extraRadiance[newEID].speed = speedRad;
                             if (healthRad > 0) extraRadiance[newEID].health = healthRad;
-                            if (extraRadiance[___eid].damage > 0) extraRadiance[newEID].damage = damageRad;
+                            if (damageRad > 0) extraRadiance[newEID].damage = damageRad;
 
                             // The tier is chosen as in UpdateBuffs, but without equalizing or idol
                             // bonuses, and it goes straight into newRadiance so the puppet's glow
@@ -1251,11 +1251,11 @@ public class ForceRadiance
                 {
                     float speedAdd = extraSpeed / healthAdd;
                     extraRadiance[___eid].speed -= speedAdd;
-                    // A share larger than what is left drives extraRadiance below zero, and the
-                    // entry is then set back to 0.
+                    // A share larger than what is left drives extraRadiance below zero; that
+                    // overflow comes off the game tier and the entry is set back to 0.
                     if (extraRadiance[___eid].speed < 0)
                     {
-                        if (startingRadiance.ContainsKey(___eid)) startingRadiance[___eid].speed -= extraRadiance[___eid].speed;
+                        if (startingRadiance.ContainsKey(___eid)) startingRadiance[___eid].speed += extraRadiance[___eid].speed;
                         extraRadiance[___eid].speed = 0;
                     }
                     if (___target != null) extraIdolRadiance[___target].speed += speedAdd;
@@ -1266,7 +1266,7 @@ public class ForceRadiance
                     extraRadiance[___eid].damage -= damageAdd;
                     if (extraRadiance[___eid].damage < 0)
                     {
-                        if (startingRadiance.ContainsKey(___eid)) startingRadiance[___eid].damage -= extraRadiance[___eid].damage;
+                        if (startingRadiance.ContainsKey(___eid)) startingRadiance[___eid].damage += extraRadiance[___eid].damage;
                         extraRadiance[___eid].damage = 0;
                     }
                     if (___target != null) extraIdolRadiance[___target].damage += damageAdd;
@@ -1301,7 +1301,7 @@ public class ForceRadiance
                 extraRadiance[___eid].health -= healthSub;
                 if (extraRadiance[___eid].health < 0)
                 {
-                    if (startingRadiance.ContainsKey(___eid)) startingRadiance[___eid].health -= extraRadiance[___eid].health;
+                    if (startingRadiance.ContainsKey(___eid)) startingRadiance[___eid].health += extraRadiance[___eid].health;
                     extraRadiance[___eid].health = 0;
                 }
                 if (___target != null && forcerad.ConfigManager.AdditiveIdols.value)

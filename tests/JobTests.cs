@@ -212,6 +212,20 @@ public class JobTests
         var gore = zone.gameObject.GetComponentsInChildren<Bloodsplatter>(true);
         Assert.Equal(3, gore.Length);
         Assert.All(gore, g => Assert.True(g.ready && g.gameObject.activeInHierarchy));
+
+        // Game tiers pay for the share the mod's tier lacks, so this idol falls on the second hit.
+        ConfigManager.ExtraRadiance.value = 0;
+        var buffed = IdolOn(target);
+        buffed.transform.SetParent(zone.transform, false);
+        buffed.eid.speedBuff = buffed.eid.healthBuff = buffed.eid.damageBuff = true;
+        buffed.eid.radianceTier = 1;
+        buffed.eid.health = 999;
+        buffed.Death();
+        Assert.False(buffed.dead);
+        Assert.Equal(0.5f, startingRadiance[buffed.eid].speed);
+        Assert.Equal(0.5f, startingRadiance[buffed.eid].damage);
+        buffed.Death();
+        Assert.True(buffed.dead);
     }
 
     [Fact]

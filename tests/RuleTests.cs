@@ -227,6 +227,14 @@ public class RuleTests
         var copy = EnemyMultiplier.clones[owner.GetInstanceID()][0];
         copy.idol.ChangeTarget(target);
         Assert.Same(EnemyMultiplier.clones[target.GetInstanceID()][1], EnemyMultiplier.clones[owner.GetInstanceID()][1].idol.target);
+
+        // A target that is a copy or was never multiplied leaves the copies' targets alone.
+        var puppet = Host.Spawn(EnemyType.Drone, start: false);
+        puppet.puppet = true;
+        puppet.Start();
+        owner.idol.ChangeTarget(puppet);
+        owner.idol.ChangeTarget(EnemyMultiplier.clones[target.GetInstanceID()][0]);
+        Assert.Same(EnemyMultiplier.clones[target.GetInstanceID()][1], EnemyMultiplier.clones[owner.GetInstanceID()][1].idol.target);
     }
 
     [Fact]
@@ -253,7 +261,7 @@ public class RuleTests
         var reborn = Object.Instantiate(original.gameObject, null).GetComponent<EnemyIdentifier>();
         reborn.Start();
         Assert.Same(reborn, EnemyMultiplier.clones[copy.GetInstanceID()][0]);
-        Assert.Empty(EnemyMultiplier.clones[reborn.GetInstanceID()]);
+        Assert.Equal(EnemyMultiplier.clones[original.GetInstanceID()], EnemyMultiplier.clones[reborn.GetInstanceID()]);
         Assert.EndsWith("duplicated" + reborn.GetInstanceID(), reborn.gameObject.name);
 
         // A copy copied by a respawner joins its original's copies.

@@ -69,11 +69,11 @@ namespace forcerad {
 							int oldid = int.Parse(__instance.gameObject.name.Split("duplicated")[1]);
 							foreach (EnemyIdentifier clone in clones[oldid]) {
 								// Points each copy's back-reference at the new object, which takes
-								// over the original's role. The new ID starts with an empty list.
+								// over the original's role. The new ID takes over the old copy list.
 								clones[clone.GetInstanceID()][0] = __instance;
 								Console.WriteLine("clone " + clone.gameObject.name + " dictionary rewritten");
 							}
-							clones.Add(__instance.GetInstanceID(), new List<EnemyIdentifier>());
+							clones.Add(__instance.GetInstanceID(), new List<EnemyIdentifier>(clones[oldid]));
 							// Cuts the name at the old ID and appends the new one, so
 							// "Enemyduplicated123" becomes "Enemyduplicated456".
 							__instance.gameObject.name = __instance.gameObject.name.Split(oldid.ToString())[0] + __instance.GetInstanceID().ToString();
@@ -107,15 +107,16 @@ namespace forcerad {
 				//prevent clones from changing
 				if (___eid == null || !___eid.name.Contains("duplicated")) return;
 
-				//if owner of idol is in clone dictionary, and idol has target...
-				if (clones.ContainsKey(___eid.GetInstanceID()) && ___target != null) {
+				//if owner of idol is in clone dictionary, and idol has target that is an original in it...
+				if (clones.ContainsKey(___eid.GetInstanceID()) && ___target != null && ___target.name.Contains("duplicated") && clones.ContainsKey(___target.GetInstanceID())) {
 					Console.WriteLine(___eid.gameObject.name + " switching targets");
 					Console.WriteLine($"has {clones[___eid.GetInstanceID()].Count} clones");
 
 					//change the idol target on all clones
-					for (int i = 0; i < clones[___eid.GetInstanceID()].Count; i++) {
+					for (int i = 0; i < Mathf.Min(clones[___eid.GetInstanceID()].Count, clones[___target.GetInstanceID()].Count); i++) {
 						// Pairs copies by index: the owner's i-th copy is pointed at the target's
-						// i-th copy. This relies on both lists being in the same spawn order.
+						// i-th copy, as far as the shorter list goes. This relies on both lists
+						// being in the same spawn order.
 						var clone = clones[___target.GetInstanceID()][i];
 						if (clone != null && !clone.dead) {
 							Console.WriteLine("clone found: " + clone.gameObject.name);
