@@ -175,9 +175,8 @@ public class ForceRadiance
             }
             else if (forcerad.ConfigManager.ForceSand.value) configText += "+S";
             if (forcerad.ConfigManager.GameSpeed.value > 1) configText += string.Format(" x{0}", forcerad.ConfigManager.GameSpeed.value);
-            // ToList().Count is just the array length. The loop visits every difficulty name from
-            // the last to the first.
-            for (int i = __instance.diffNames.ToList().Count - 1; i >= 0; i--)
+            // The loop visits every difficulty name from the last to the first.
+            for (int i = __instance.diffNames.Length - 1; i >= 0; i--)
             {
                 // configText keeps its initial single space when no setting is active, and in that
                 // case the names are left unchanged.
@@ -456,13 +455,11 @@ public class ForceRadiance
                 // IdolDeath and RadiantRespawn do.
                 if (!extraRadiance.ContainsKey(__instance))
                 {
-                    Radiance radToAdd = new Radiance(extraSpeed, extraHealth, extraDamage);
-                    extraRadiance.Add(__instance, radToAdd);
+                    extraRadiance.Add(__instance, new Radiance(extraSpeed, extraHealth, extraDamage));
                 }
                 if (!startingRadiance.ContainsKey(__instance))
                 {
-                    Radiance radToAdd = new Radiance(0, 0, 0);
-                    startingRadiance.Add(__instance, radToAdd);
+                    startingRadiance.Add(__instance, new Radiance(0, 0, 0));
                 }
 
                 // An enemy buffed by the game but at tier 0 is raised to tier 1, so that the buff
@@ -476,8 +473,7 @@ public class ForceRadiance
                 // skipped and the edited startingRadiance values are kept.
                 if (__instance.radianceTier > 0)
                 {
-                    Radiance radToAdd = new Radiance(0, 0, 0);
-                    startingRadiance[__instance] = radToAdd;
+                    startingRadiance[__instance] = new Radiance(0, 0, 0);
                     if (canUseSpeed)
                     {
                         startingRadiance[__instance].speed = __instance.radianceTier;
@@ -792,7 +788,7 @@ public class ForceRadiance
         {
             // Far enemies count as simplified. playerDistCheck is true past the
             // simplified-distance setting and drives both the material choice and the outline.
-            ___playerDistCheck = Vector3.Distance(__instance.enemyRootTransform.position, ___player.transform.position) > (float)___oman.simplifiedDistance;
+            ___playerDistCheck = Vector3.Distance(__instance.enemyRootTransform.position, ___player.transform.position) > ___oman.simplifiedDistance;
             if (!__instance.enemyScriptHandlesEnrage)
             {
                 if (___oman.simplifyEnemies && ___hasSimplifiedMaterial && ___playerDistCheck && !___oman.outlinesOnly)
@@ -809,7 +805,7 @@ public class ForceRadiance
             bool stateChanged = ___currentState != ___lastState;
             bool sandified = false;
             bool blessed = false;
-            if ((bool)__instance.eid && !__instance.eid.dead)
+            if (__instance.eid && !__instance.eid.dead)
             {
                 blessed = __instance.eid.blessed;
                 if (__instance.eid.enemyType != EnemyType.Stalker && __instance.eid.sandified)
@@ -874,7 +870,7 @@ public class ForceRadiance
             }
             ___lastState = ___currentState;
             ___lastOutlineState = ___shouldBeOutlined;
-            if ((bool)__instance.eid)
+            if (__instance.eid)
             {
                 // Missing entries start at 0, so the lookups below do not throw, including for
                 // enemies that UpdateBuffs never handled.
@@ -924,8 +920,8 @@ public class ForceRadiance
             
             // A new Material is made so the recolored texture does not change the shared
             // radiantBuff material used by other enemies.
-            Material m = new Material(MonoSingleton<PostProcessV2_Handler>.Instance.radiantBuff);
-            Texture2D ogTex = (Texture2D)m.GetTexture("_BuffTex");
+            Material material = new Material(MonoSingleton<PostProcessV2_Handler>.Instance.radiantBuff);
+            Texture2D ogTex = (Texture2D)material.GetTexture("_BuffTex");
 
             Assembly asm = Assembly.GetExecutingAssembly();
             // If the embedded image is missing, stream is null. A using block accepts null, and
@@ -936,14 +932,14 @@ public class ForceRadiance
             {
                 if (stream != null)
                 {
-                    var n = new byte[stream.Length];
-                    stream.Read(n, 0, n.Length);
+                    var data = new byte[stream.Length];
+                    stream.Read(data, 0, data.Length);
                     // LoadImage replaces the 2×2 placeholder with the decoded image at its own
                     // size.
                     Texture2D newTex = new Texture2D(2, 2);
                     // The pixels are only recolored for tiers above Baseline. At or below it, the
                     // texture copied from the game is kept as it is.
-                    if (newTex.LoadImage(n) && showOultine > 0)
+                    if (newTex.LoadImage(data) && showOultine > 0)
                     {
                         // The palette choice is the same as on the end screen. Example: 150 gives
                         // firstColor 1, secondColor 2 and progress 0.5.
@@ -980,35 +976,35 @@ public class ForceRadiance
                         Color[] pixels = newTex.GetPixels(0, 0, newTex.width, newTex.height, 0);
                         // This reads the game's texture over the embedded image's rectangle, so
                         // the game texture must be readable and at least that large.
-                        Color[] newPixels = ogTex.GetPixels(0, 0, newTex.width, newTex.height, 0);
+                        Color[] ogPixels = ogTex.GetPixels(0, 0, newTex.width, newTex.height, 0);
                         for (int i = 0; i < pixels.Length; i++)
                         {
                             // A pixel's brightness in the embedded image sets where it falls
                             // between a tier's Color1 and Color2. A mid-gray pixel takes the
                             // midpoint.
                             float lerpVal = (pixels[i].r + pixels[i].g + pixels[i].b) / 3;
-                            // When SixPlus has underlying value 0 and secondColor reaches 6, the
-                            // upper color uses the game's own pixel. From 7 the lower one does
-                            // too, so tiers past the palette fade into the default look.
-                            Color a = (int)forcerad.ConfigManager.SixPlus.value == 0 && secondColor >= 7 
-                                ? newPixels[i] : Color.Lerp(subColor1, subColor2, lerpVal);
-                            Color b = (int)forcerad.ConfigManager.SixPlus.value == 0 && secondColor >= 6 
-                                ? newPixels[i] : Color.Lerp(mainColor1, mainColor2, lerpVal);
+                            // When SixPlus is Default and secondColor reaches 6, the upper color
+                            // uses the game's own pixel. From 7 the lower one does too, so tiers
+                            // past the palette fade into the default look.
+                            Color lowColor = forcerad.ConfigManager.SixPlus.value == forcerad.ConfigManager.SixPlusOptions.Default && secondColor >= 7 
+                                ? ogPixels[i] : Color.Lerp(subColor1, subColor2, lerpVal);
+                            Color highColor = forcerad.ConfigManager.SixPlus.value == forcerad.ConfigManager.SixPlusOptions.Default && secondColor >= 6 
+                                ? ogPixels[i] : Color.Lerp(mainColor1, mainColor2, lerpVal);
                             // Each pixel blends from the lower tier's gradient to the upper tier's
                             // gradient by progress.
-                            pixels[i] = Color.Lerp(a, b, progress);
+                            pixels[i] = Color.Lerp(lowColor, highColor, progress);
                         }
                         newTex.SetPixels(0, 0, newTex.width, newTex.height, pixels, 0);
                         // Apply uploads the edited pixels before the texture is assigned to the
                         // material.
                         newTex.Apply();
-                        m.SetTexture("_BuffTex", newTex);
+                        material.SetTexture("_BuffTex", newTex);
                     }
                 }
 
                 // The rest of this method rebuilds the draw commands. The renderer is drawn once
                 // with the new material for each submesh that is not in subMeshesToIgnore.
-                __instance.radiantMat = m;
+                __instance.radiantMat = material;
                 __instance.thisRend = __instance.GetComponent<Renderer>();
                 ___cb = new CommandBuffer
                 {
@@ -1164,9 +1160,7 @@ public class ForceRadiance
                                     tier = Mathf.Max(speedRad, healthRad, damageRad);
                                     break;
                             }
-                            float totalRadiance = tier;
-
-                            newRadiance[newEID] = totalRadiance;
+                            newRadiance[newEID] = tier;
                         }
                     }
 
@@ -1221,8 +1215,7 @@ public class ForceRadiance
             // The target gets an empty idol entry before any bonus is added to it.
             if (___target != null && extraIdolRadiance.ContainsKey(___target) == false)
             {
-                Radiance radToAdd = new Radiance(0, 0, 0);
-                extraIdolRadiance.Add(___target, radToAdd);
+                extraIdolRadiance.Add(___target, new Radiance(0, 0, 0));
             }
 
             // healthAdd is used as a divisor below. Example: extraHealth 2 at health 500 gives
