@@ -104,7 +104,7 @@ public class ForceRadiance
         {
             if (forcerad.ConfigManager.ExtraRadiance.value > 0)
             {
-                for (int i = __instance.diffNames.ToList().Count - 1; i >= 0; i--)
+                for (int i = __instance.diffNames.Length - 1; i >= 0; i--)
                 {
                     // Each name is edited in place through a ref to the array element.
                     ref string s = ref __instance.diffNames[i];
@@ -155,14 +155,12 @@ public class ForceRadiance
                     // entry, so reductions made when an idol dies carry over.
                     if (!extraRadiance.ContainsKey(__instance))
                     {
-                        Radiance newRadiance = new Radiance(speedRad, healthRad, damageRad);
-                        extraRadiance.Add(__instance, newRadiance);
+                        extraRadiance.Add(__instance, new Radiance(speedRad, healthRad, damageRad));
                     }
                     
                     if (!startingRadiance.ContainsKey(__instance))
                     {
-                        Radiance newRadiance = new Radiance(0.0f, 0.0f, 0.0f);
-                        startingRadiance.Add(__instance, newRadiance);
+                        startingRadiance.Add(__instance, new Radiance(0.0f, 0.0f, 0.0f));
                     }
                     // Any active game buff counts as at least tier 1, even when the enemy's
                     // radianceTier is 0.
@@ -175,8 +173,7 @@ public class ForceRadiance
                     if(__instance.radianceTier > 0)
                     {
                         {
-                            Radiance newRadiance = new Radiance(0.0f, 0.0f, 0.0f);
-                            startingRadiance[__instance] = newRadiance;
+                            startingRadiance[__instance] = new Radiance(0.0f, 0.0f, 0.0f);
                         }
                         if (hasSpeed)
                         {
@@ -355,30 +352,30 @@ public class ForceRadiance
                     ___currentState = __instance.enraged ? EnemySimplifier.MaterialState.Enraged : EnemySimplifier.MaterialState.Default;
                 }
             }
-            bool flag = ___currentState != ___lastState;
-            bool flag2 = false;
-            bool flag3 = false;
+            bool stateChanged = ___currentState != ___lastState;
+            bool sandified = false;
+            bool blessed = false;
             if (__instance.eid && !__instance.eid.dead)
             {
-                flag3 = __instance.eid.blessed;
+                blessed = __instance.eid.blessed;
                 if (__instance.eid.enemyType != EnemyType.SwordsMachine && __instance.eid.sandified)
                 {
-                    flag2 = true;
+                    sandified = true;
                 }
             }
             // A change in the sand or blessed state also forces the material and property refresh
             // below.
-            if (flag2 != ___lastSandified || flag3 != ___lastBlessed)
+            if (sandified != ___lastSandified || blessed != ___lastBlessed)
             {
-                flag = true;
+                stateChanged = true;
             }
-            ___lastSandified = flag2;
-            ___lastBlessed = flag3;
+            ___lastSandified = sandified;
+            ___lastBlessed = blessed;
             if (forceUpdate)
             {
-                flag = true;
+                stateChanged = true;
             }
-            if (flag && !__instance.enemyScriptHandlesEnrage)
+            if (stateChanged && !__instance.enemyScriptHandlesEnrage)
             {
                 __instance.matList[0] = ___materialDict[___currentState];
                 if (__instance.simplifiedMaterial2 != null)
@@ -392,26 +389,25 @@ public class ForceRadiance
                 ___meshrenderer.materials = __instance.matList;
             }            
             ___shouldBeOutlined = ___oman.simplifyEnemies && ___playerDistCheck ? 1 : 0;
-            bool flag4 = ___shouldBeOutlined != ___lastOutlineState;
+            bool outlineStateChanged = ___shouldBeOutlined != ___lastOutlineState;
             if (forceUpdate)
             {
-                Material[] array = __instance.matList;
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < __instance.matList.Length; i++)
                 {
                     // A forced update resets these blend and outline-behind values on every
                     // material in the list.
-                    array[i].SetFloat("_BlendOp1", 0f);
-                    array[i].SetFloat("_SrcBlend1", 1f);
-                    array[i].SetFloat("_DstBlend1", 0);
-                    array[i].SetFloat("_ForceOutlineBehind", 0f);
+                    __instance.matList[i].SetFloat("_BlendOp1", 0f);
+                    __instance.matList[i].SetFloat("_SrcBlend1", 1f);
+                    __instance.matList[i].SetFloat("_DstBlend1", 0);
+                    __instance.matList[i].SetFloat("_ForceOutlineBehind", 0f);
                 }
             }
-            if (flag4 || flag)
+            if (outlineStateChanged || stateChanged)
             {
                 ___meshrenderer.GetPropertyBlock(___propBlock);
-                ___propBlock.SetFloat(___HasSandBuff, flag2 ? 1 : 0);
-                ___propBlock.SetFloat(___NewSanded, flag2 ? 1 : 0);
-                ___propBlock.SetFloat(___Blessed, flag3 ? 1 : 0);
+                ___propBlock.SetFloat(___HasSandBuff, sandified ? 1 : 0);
+                ___propBlock.SetFloat(___NewSanded, sandified ? 1 : 0);
+                ___propBlock.SetFloat(___Blessed, blessed ? 1 : 0);
                 ___propBlock.SetFloat(___Outline, ___shouldBeOutlined);
                 ___propBlock.SetFloat(___ForceOutline, 0.5f);
                 ___meshrenderer.SetPropertyBlock(___propBlock);
@@ -419,7 +415,7 @@ public class ForceRadiance
             ___lastState = ___currentState;
             ___lastOutlineState = ___shouldBeOutlined;
             
-            if (((UnityEngine.Object)__instance.eid))
+            if (__instance.eid)
             {
                 // Enemies that UpdateBuffs has not reached yet default to tier 0, which shows no
                 // glow.
@@ -432,7 +428,7 @@ public class ForceRadiance
                 // rebuilds the effect with its colours.
                 if (currentRadiance[__instance.eid] != newRadiance[__instance.eid])
                 {
-                    if (((UnityEngine.Object) __instance.radianceEffect != (UnityEngine.Object) null))
+                    if (__instance.radianceEffect != null)
                         currentRadiance[__instance.eid] = 0;
                     else
                         currentRadiance[__instance.eid] = newRadiance[__instance.eid];
@@ -441,7 +437,7 @@ public class ForceRadiance
                     }
                 }
                 // The glow appears only when the shown tier is above the configured baseline.
-                if (__instance.radianceEffect == (UnityEngine.Object) null && currentRadiance[__instance.eid] - forcerad.ConfigManager.Baseline.value > 0f)
+                if (__instance.radianceEffect == null && currentRadiance[__instance.eid] - forcerad.ConfigManager.Baseline.value > 0f)
                 {
                     __instance.radianceEffect = ___meshrenderer.gameObject.AddComponent<DoubleRender>();
                     __instance.radianceEffect.subMeshesToIgnore = __instance.radiantSubmeshesToIgnore;
@@ -477,11 +473,11 @@ public class ForceRadiance
 
             // A new material is made from radiantBuff on every call, so recolouring it leaves the
             // game's radiantBuff material untouched.
-            Material testMat = new Material(MonoSingleton<PostProcessV2_Handler>.Instance.radiantBuff);
-            Texture2D sampleTex = (Texture2D)testMat.GetTexture("_BuffTex");
+            Material material = new Material(MonoSingleton<PostProcessV2_Handler>.Instance.radiantBuff);
+            Texture2D ogTex = (Texture2D)material.GetTexture("_BuffTex");
 
             Assembly assembly = Assembly.GetExecutingAssembly();
-            Stream stream = assembly.GetManifestResourceStream($"forcerad.radiant.png");
+            Stream stream = assembly.GetManifestResourceStream("forcerad.radiant.png");
             try
             {
                 
@@ -489,87 +485,89 @@ public class ForceRadiance
                 {
                     byte[] data = new byte[stream.Length];
                     stream.Read(data, 0, data.Length);
-                    Texture2D replacementTex = new Texture2D(2, 2);
+                    Texture2D newTex = new Texture2D(2, 2);
                     
                     // LoadImage resizes the 2x2 placeholder to the image's real size. If loading
                     // fails, or nothing is left above the baseline, the material keeps the game's
                     // unchanged buff texture.
-                    if (replacementTex.LoadImage(data) && showOultine > 0)
+                    if (newTex.LoadImage(data) && showOultine > 0)
                     {
                         // Whole hundreds pick the colour pair and the remainder sets the blend
-                        // toward the next pair. For example, 150 gives CC 1 and smoothA 0.5.
-                        int CC = Mathf.FloorToInt(showOultine / 100f);
-                        float smoothA = (showOultine % 100) / 100f;
+                        // toward the next pair. For example, 150 gives firstColor 1 and progress
+                        // 0.5.
+                        int firstColor = Mathf.FloorToInt(showOultine / 100f);
+                        float progress = (showOultine % 100) / 100f;
                         // Below 100 the scale switches to steps of 50 so the first tier can fade
-                        // in. 75 gives CC 0 and smoothA 0.5, while 30 gives CC -1 and smoothA 0.6.
-                        if (CC == 0)
+                        // in. 75 gives firstColor 0 and progress 0.5, while 30 gives firstColor -1
+                        // and progress 0.6.
+                        if (firstColor == 0)
                         {
-                            smoothA = (showOultine % 50) / 50f;
-                            CC = Mathf.FloorToInt(showOultine / 50f) - 1;
+                            progress = (showOultine % 50) / 50f;
+                            firstColor = Mathf.FloorToInt(showOultine / 50f) - 1;
                         }
                         
-                        int highCC = CC + 1;
+                        int secondColor = firstColor + 1;
                         // Rainbow keeps counting past the last pair, Loop wraps both indices back
                         // into the six pairs, and any other option holds the upper pair at index
                         // 5.
                         if (forcerad.ConfigManager.SixPlus.value == forcerad.ConfigManager.SixPlusOptions.Rainbow)
                         {
-                            highCC = CC + 1;
+                            secondColor = firstColor + 1;
                         }
                         else if(forcerad.ConfigManager.SixPlus.value == forcerad.ConfigManager.SixPlusOptions.Loop)
                         {
-                            highCC = ((CC+1) % 6);
-                            CC = CC % 6;
+                            secondColor = ((firstColor+1) % 6);
+                            firstColor = firstColor % 6;
                         }
                         else
                         {
-                            highCC = Mathf.Min(5, CC + 1);
+                            secondColor = Mathf.Min(5, firstColor + 1);
                         }
 
-                        // The lower index is clamped only after highCC was taken from the
-                        // unclamped value. The colour reads below still wrap highCC with % 6.
-                        CC = Mathf.Min(5, CC);
+                        // The lower index is clamped only after secondColor was taken from the
+                        // unclamped value. The colour reads below still wrap secondColor with % 6.
+                        firstColor = Mathf.Min(5, firstColor);
                         
                         // This is set a bit differently to allow for different colors for new radiance vs default
-                        Color tempColor1 = forcerad.ConfigManager.Color1[highCC % 6].value;
-                        Color tempColor2 = forcerad.ConfigManager.Color2[highCC % 6].value;
-                        Color tempColor3 = forcerad.ConfigManager.Color1[Mathf.Max(0,CC)].value;
-                        Color tempColor4 = forcerad.ConfigManager.Color2[Mathf.Max(0,CC)].value;
+                        Color mainColor1 = forcerad.ConfigManager.Color1[secondColor % 6].value;
+                        Color mainColor2 = forcerad.ConfigManager.Color2[secondColor % 6].value;
+                        Color subColor1 = forcerad.ConfigManager.Color1[Mathf.Max(0,firstColor)].value;
+                        Color subColor2 = forcerad.ConfigManager.Color2[Mathf.Max(0,firstColor)].value;
 
-                        // CC is negative only for values under 50. The lower colours are then
-                        // transparent, so the glow fades in from nothing toward colour pair 0.
-                        if (CC < 0)
+                        // firstColor is negative only for values under 50. The lower colours are
+                        // then transparent, so the glow fades in from nothing toward colour pair 0.
+                        if (firstColor < 0)
                         {
-                            tempColor3 = new Color(0, 0, 0, 0);
-                            tempColor4 = new Color(0, 0, 0, 0);
+                            subColor1 = new Color(0, 0, 0, 0);
+                            subColor2 = new Color(0, 0, 0, 0);
                         }
 
-                        Color[] pix = replacementTex.GetPixels(0, 0, replacementTex.width, replacementTex.height, 0);
+                        Color[] pixels = newTex.GetPixels(0, 0, newTex.width, newTex.height, 0);
                         // The game texture is read using the replacement's width and height, so
-                        // mPix[p] lines up pixel for pixel with pix[p].
-                        Color[] mPix = sampleTex.GetPixels(0, 0, replacementTex.width, replacementTex.height, 0);
-                        for (int p = 0; p < pix.Length; p++)
+                        // ogPixels[p] lines up pixel for pixel with pixels[p].
+                        Color[] ogPixels = ogTex.GetPixels(0, 0, newTex.width, newTex.height, 0);
+                        for (int p = 0; p < pixels.Length; p++)
                         {
                             // The brightness of the embedded image sets where each pixel falls
                             // between a pair's two colours.
-                            float avg = (pix[p].r + pix[p].g + pix[p].b) / 3f;
+                            float avg = (pixels[p].r + pixels[p].g + pixels[p].b) / 3f;
                             
-                            // With the SixPlus option whose value is 0, tiers past the configured
-                            // pairs take the game's own buff texture pixel instead of a custom
-                            // colour. The lower colour switches one step later than the upper one.
-                            Color c1Low = (int)forcerad.ConfigManager.SixPlus.value == 0 && highCC >= 7 ? mPix[p] : Color.Lerp(tempColor3, tempColor4, avg);
-                            Color c1High = (int)forcerad.ConfigManager.SixPlus.value == 0 && highCC >= 6 ? mPix[p] : Color.Lerp(tempColor1, tempColor2, avg);
-                            pix[p] = Color.Lerp(c1Low, c1High, smoothA);
+                            // With SixPlus on Default, tiers past the configured pairs take the
+                            // game's own buff texture pixel instead of a custom colour. The lower
+                            // colour switches one step later than the upper one.
+                            Color lowColor = forcerad.ConfigManager.SixPlus.value == forcerad.ConfigManager.SixPlusOptions.Default && secondColor >= 7 ? ogPixels[p] : Color.Lerp(subColor1, subColor2, avg);
+                            Color highColor = forcerad.ConfigManager.SixPlus.value == forcerad.ConfigManager.SixPlusOptions.Default && secondColor >= 6 ? ogPixels[p] : Color.Lerp(mainColor1, mainColor2, avg);
+                            pixels[p] = Color.Lerp(lowColor, highColor, progress);
                         }
-                        replacementTex.SetPixels(0, 0, replacementTex.width, replacementTex.height, pix, 0);
-                        replacementTex.Apply();
-                        testMat.SetTexture("_BuffTex", replacementTex);
+                        newTex.SetPixels(0, 0, newTex.width, newTex.height, pixels, 0);
+                        newTex.Apply();
+                        material.SetTexture("_BuffTex", newTex);
                     }
 		        }
                 
                 // This runs even when the resource is missing, so the effect is rebuilt with at
                 // least the copied material.
-                __instance.radiantMat = testMat;
+                __instance.radiantMat = material;
                 __instance.thisRend = __instance.GetComponent<Renderer>();
 
                 ___cb = new CommandBuffer();
@@ -605,7 +603,7 @@ public class ForceRadiance
             }
             finally
             {
-                if (stream != null) ((IDisposable)stream).Dispose();
+                if (stream != null) stream.Dispose();
             }
         }
     }
@@ -669,7 +667,7 @@ public class ForceRadiance
                     // entry.
                     if (extraRadiance[___eid].speed > 0 || extraRadiance[___eid].health > 0 || extraRadiance[___eid].damage > 0)
                     {
-                        EnemyIdentifier componentInChildren = spawnableInstance.GetComponentInChildren<EnemyIdentifier>(true);
+                        EnemyIdentifier newEID = spawnableInstance.GetComponentInChildren<EnemyIdentifier>(true);
                         var speedRad = extraRadiance[___eid].speed;
                         var healthRad = extraRadiance[___eid].health;
                         var damageRad = extraRadiance[___eid].damage;
@@ -680,14 +678,14 @@ public class ForceRadiance
                             damageRad = forcerad.ConfigManager.AdditiveRadiance.value ? damageRad + startingRadiance[___eid].damage : Mathf.Max(damageRad, startingRadiance[___eid].damage);
                         }
 
-                        if (componentInChildren)
+                        if (newEID)
                         {
                             if (speedRad > 0)
-                                extraRadiance[componentInChildren].speed = speedRad;
+                                extraRadiance[newEID].speed = speedRad;
                             if (healthRad > 0)
-                                extraRadiance[componentInChildren].health = healthRad;
+                                extraRadiance[newEID].health = healthRad;
                             if (damageRad > 0)
-                                extraRadiance[componentInChildren].damage = damageRad;
+                                extraRadiance[newEID].damage = damageRad;
 
                             float totalRadiance = forcerad.ConfigManager.TierBehavior.value switch
                             {
@@ -699,7 +697,7 @@ public class ForceRadiance
                                 forcerad.ConfigManager.TierBehaviorOptions.AverageTwo => (speedRad + healthRad + damageRad - Mathf.Min(speedRad, healthRad, damageRad)) / 2,
                                 _ => Mathf.Max(speedRad, healthRad, damageRad)
                             };
-                            newRadiance[componentInChildren] = totalRadiance;
+                            newRadiance[newEID] = totalRadiance;
                         }
                     }
                     ___deadCaughtEnemies[ind].UpdatePuppet(spawnableInstance.gameObject);
@@ -721,7 +719,7 @@ public class ForceRadiance
             
             // This ensures the idol has an entry before the lookups below.
             ___eid.UpdateBuffs(false, true);
-            Console.WriteLine($"idol buffs:");
+            Console.WriteLine("idol buffs:");
             Console.WriteLine($"tiers: S{extraRadiance[___eid].speed} H{extraRadiance[___eid].health} D{extraRadiance[___eid].damage}");
             if (startingRadiance.ContainsKey(___eid))
                 Console.WriteLine($"starting: S{startingRadiance[___eid].speed} H{startingRadiance[___eid].health} D{startingRadiance[___eid].damage}");
@@ -741,8 +739,7 @@ public class ForceRadiance
             float health = ___eid.health; 
             if (___target != null && !extraIdolRadiance.ContainsKey(___target))
             {
-                Radiance newRadiance = new Radiance(0.0f, 0.0f, 0.0f);
-                extraIdolRadiance.Add(___target, newRadiance);
+                extraIdolRadiance.Add(___target, new Radiance(0.0f, 0.0f, 0.0f));
             }
             
             // healthBase sets how much health each extra hit leaves and what share of the bonuses
@@ -758,8 +755,7 @@ public class ForceRadiance
             {
                 if (!startingRadiance.ContainsKey(___target))
                 {
-                    Radiance newRadiance = new Radiance(0.0f, 0.0f, 0.0f);
-                    startingRadiance.Add(___target, newRadiance);
+                    startingRadiance.Add(___target, new Radiance(0.0f, 0.0f, 0.0f));
                 }
 
                 if (speedBonus > 0)
@@ -780,8 +776,8 @@ public class ForceRadiance
                 {
                     // Each extra hit passes speedBonus / healthBase of speed to the protected
                     // enemy. With speed 3 and healthBase 3 that is 1.
-                    float speedGoal = speedBonus / healthBase;
-                    extraRadiance[___eid].speed -= speedGoal;
+                    float speedAdd = speedBonus / healthBase;
+                    extraRadiance[___eid].speed -= speedAdd;
                     if (extraRadiance[___eid].speed < 0)
                     {
                         if (startingRadiance.ContainsKey(___eid))
@@ -789,13 +785,13 @@ public class ForceRadiance
                         extraRadiance[___eid].speed = 0;
                     }
                     if(___target != null)
-                        extraIdolRadiance[___target].speed += speedGoal;
+                        extraIdolRadiance[___target].speed += speedAdd;
                 }
 
                 if (damageBonus > 0 && forcerad.ConfigManager.AdditiveIdols.value)
                 {
-                    float damageGoal = damageBonus / healthBase;
-                    extraRadiance[___eid].damage -= damageGoal;
+                    float damageAdd = damageBonus / healthBase;
+                    extraRadiance[___eid].damage -= damageAdd;
                     if (extraRadiance[___eid].damage < 0)
                     {
                         if (startingRadiance.ContainsKey(___eid))
@@ -803,7 +799,7 @@ public class ForceRadiance
                         extraRadiance[___eid].damage = 0;
                     }
                     if(___target != null)
-                        extraIdolRadiance[___target].damage += damageGoal;
+                        extraIdolRadiance[___target].damage += damageAdd;
                 }
 
 
@@ -832,8 +828,8 @@ public class ForceRadiance
                 // tier 1. The next death again gives healthBase 3, leaving about 333.3 health and
                 // tier 0, and after that it dies normally.
                 ___eid.health = 1000f * (healthBonus / healthBase);
-                float adjustThingy = Mathf.Min(healthBonus, 1f);
-                extraRadiance[___eid].health -= adjustThingy;
+                float healthSub = Mathf.Min(healthBonus, 1f);
+                extraRadiance[___eid].health -= healthSub;
                 if (extraRadiance[___eid].health < 0)
                 {
                     if (startingRadiance.ContainsKey(___eid))
@@ -843,7 +839,7 @@ public class ForceRadiance
                 if (___target != null && forcerad.ConfigManager.AdditiveIdols.value)
                 {
                     {
-                        extraIdolRadiance[___target].health += adjustThingy;
+                        extraIdolRadiance[___target].health += healthSub;
                         ___target.UpdateBuffs(false, true);
                     }
                 }
