@@ -98,7 +98,7 @@ public class ForceRadiance
     }
     
     [HarmonyPatch(typeof(PresenceController), "Start")]
-    class AddNumber2
+    class AddPresenceNumber
     {
         static void Prefix(PresenceController __instance)
         {

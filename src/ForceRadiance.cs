@@ -158,7 +158,7 @@ public class ForceRadiance
 
     [HarmonyPatch(typeof(PresenceController))]
     [HarmonyPatch("Start")]
-    class AddNumber2
+    class AddPresenceNumber
     {
         /// <summary>
         /// Runs before PresenceController.Start and appends the same settings code to each entry of

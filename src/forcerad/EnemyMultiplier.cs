@@ -168,7 +168,7 @@ namespace forcerad {
 
 		[HarmonyPatch(typeof(ActivateNextWave))]
 		[HarmonyPatch("AddDeadEnemy")]
-		class print {
+		class LogDeadEnemies {
 			/// <summary>
 			/// Logs the untagged kill target alongside the dead count.
 			/// </summary>
@@ -215,16 +215,14 @@ namespace forcerad {
 				__instance.activated = true;
 				if (!__instance.lastWave) {
 					if (__instance.toActivate.Length != 0) {
-						GameObject[] toActivate = __instance.toActivate;
-						foreach (GameObject gameObject in toActivate) {
+						foreach (GameObject gameObject in __instance.toActivate) {
 							if (gameObject != null) {
 								gameObject.SetActive(true);
 							}
 						}
 					}
 					if (__instance.doors.Length != 0) {
-						Door[] doors = __instance.doors;
-						foreach (Door door in doors) {
+						foreach (Door door in __instance.doors) {
 							if (door != null) {
 								door.Unlock();
 							}
