@@ -1,4 +1,4 @@
-// The rules and branches the jobs rest on: how tiers combine, the curves, the colours, the
+// The rules and branches the features rest on: how tiers combine, the curves, the colours, the
 // harmless defaults and the copy record.
 using forcerad;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// One test a job, each through the plugin as the loader starts it and the game's own calls.
+// One test a feature, each through the plugin as the loader starts it and the game's own calls.
 using System.Collections;
 using System.Linq;
 using forcerad;
@@ -7,9 +7,9 @@ using UnityEngine;
 using Xunit;
 using static ForceRadiance;
 
-public class JobTests
+public class FeatureTests
 {
-    public JobTests() => Host.NewScene();
+    public FeatureTests() => Host.NewScene();
 
     static bool Locked() =>
         !ConfigManager.EditWarning.hidden && !ConfigManager.ExtraRadiance.interactable && !ConfigManager.AdditiveRadiance.interactable
